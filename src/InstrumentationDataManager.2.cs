@@ -74,71 +74,11 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 	}
 
 	/// <inheritdoc />
-	public async IAsyncEnumerable<CollectionRequestData> RetrieveCollectionRequestAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, [EnumeratorCancellation] CancellationToken cancellationToken)
-	{
-		using var cts = LinkToken(cancellationToken);
-		var ct = cts.Token;
-		await _notificationSupport.WaitForStartAsync(ct);
-		var args = new List<(IDbDataParameter, string)>
-		{
-			(await CreateParameterAsync(ScheduleRequestsQuery.ClientAppIdFieldName, clientAppId, ct), SqlOperator.COMPARISON_EQUAL_TO)
-		};
-		if (datatypeId != null)
-		{
-			args.Add((await CreateParameterAsync(ScheduleRequestsQuery.DatatypeIdFieldName, datatypeId, ct), SqlOperator.COMPARISON_EQUAL_TO));
-		}
-		if (itemId != null && itemId.IsSpecific)
-		{
-			args.Add((await CreateParameterAsync(ScheduleRequestsQuery.ItemIdFieldName, itemId, ct), SqlOperator.COMPARISON_EQUAL_TO));
-		}
-		using var rows = await _scheduleRequests.ReadRecordAsync(args, null, ct);
-		foreach (DataRow row in rows.Tables[0].AsEnumerable())
-		{
-			yield return new CollectionRequestData(row);
-		}
-	}
-
-	/// <inheritdoc />
 	public IAsyncEnumerable<ICollectionDatatypeItem> RetrieveSavedCollectionDataAsync(DatatypeId datatypeId,
 		ItemId itemId, DateTimeOffset from, DateTimeOffset to,
 		CancellationToken cancellationToken)
 	{
 		return RetrieveSavedCollectionDataWithIdsAsync(datatypeId, itemId, from, to, cancellationToken).Select(x => x.Item2);
-	}
-
-	/// <inheritdoc />
-	public async IAsyncEnumerable<(long, ICollectionDatatypeItem)> RetrieveSavedCollectionDataWithIdsAsync(DatatypeId datatypeId, ItemId itemId,
-		DateTimeOffset from, DateTimeOffset to, [EnumeratorCancellation] CancellationToken cancellationToken)
-	{
-		using var cts = LinkToken(cancellationToken);
-		var ct = cts.Token;
-		await _notificationSupport.WaitForStartAsync(ct);
-		var args = new List<(IDbDataParameter, string)>
-		{
-			(await CreateParameterAsync(CollectionQuery.DatatypeIdFieldName, datatypeId, ct), SqlOperator.COMPARISON_EQUAL_TO)
-		};
-		if (itemId != null && itemId.IsSpecific)
-		{
-			args.Add((await CreateParameterAsync(CollectionQuery.ItemIdFieldName, itemId, ct), SqlOperator.COMPARISON_EQUAL_TO));
-		}
-		args.Add((await CreateParameterAsync(CollectionQuery.OnFieldName, from, ct), ">="));
-		args.Add((await CreateParameterAsync(CollectionQuery.OnFieldName, to, ct), "<"));
-		using var rows = await _collection.ReadRecordAsync(args, null, ct);
-
-		var serializerV1 = new CollectionDatatypeSerializer.CollectionDatatypeV1Serializer();
-		var serializerV2 = new CollectionDatatypeSerializer.CollectionDatatypeV2Serializer();
-
-		foreach (DataRow row in rows.Tables[0].AsEnumerable())
-		{
-			var version = row.GetIntegerField(CollectionQuery.VersionFieldName);
-			var completeness = (CollectionCompleteness)row.GetIntegerField(CollectionQuery.CompletenessFieldName);
-			using var ms = row.GetStreamField(CollectionQuery.CollectionStreamFieldName);
-			var item = CollectionDatatypeSerializer.Serializer(serializerV1, serializerV2).Deserialize(datatypeId, version, ms, completeness);
-			item.CompletenessStatus = completeness == CollectionCompleteness.Final
-				? [CollectionResult.Success]
-				: [CollectionResult.Partial];
-			yield return ((long)row.GetIntegerField(CollectionQuery.IdFieldName), item);
-		}
 	}
 
 	/// <inheritdoc />
@@ -156,7 +96,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 		{
 			paramOn.Value = it.On.UtcDateTime;
 			paramItemId.Value = (it.Id.IsSpecific && it.Id.DatatypeId.Equals(datatypeId)) ? it.Id : null;
-			using var rows = await _collection.ReadRecordAsync(qryColumns,
+			using var rows = await _instrumentationResults.ReadRecordAsync(qryColumns,
 				new[] { paramDatatypeId, paramOn, paramItemId, paramDatatypeId, paramOn },
 				new[]
 				{
@@ -206,8 +146,8 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 		await _notificationSupport.WaitForStartAsync(ct);
 		await AddRecordsAsync(datatypeId, itemAndAppIdCollection.Select(x => x.Item), ct);
 		await SaveRequestingAppIdsAsync(itemAndAppIdCollection, ct);
-		NotifyPrivateStreamListeners(datatypeId, itemAndAppIdCollection, ct);
-		NotifyDatatypeStreamers(datatypeId, itemAndAppIdCollection, ct);
+		SaveCollectionDatatypeAsPrivateAsync(datatypeId, itemAndAppIdCollection, ct);
+		StreamCollectionDatatypeAsync(datatypeId, itemAndAppIdCollection, ct);
 	}
 
 	/// <inheritdoc />
@@ -222,6 +162,27 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 				continue;
 			}
 			await UpdateRecordWithClientAppIdsAsync(fr.key, itemAndAppIds, cancellationToken);
+		}
+	}
+
+	private async Task<(bool found, long key)> GetRecordKeyAsync(ICollectionDatatypeItem item, CancellationToken ct)
+	{
+		using var rows = await _instrumentationResults.ReadRecordAsync([
+			(await CreateParameterAsync(CollectionQuery.ItemIdFieldName, item.ItemId, ct), SqlOperator.COMPARISON_EQUAL_TO),
+			(await CreateParameterAsync(CollectionQuery.OnFieldName, item.Timestamp, ct), SqlOperator.COMPARISON_EQUAL_TO)
+		], SqlOperator.LOGIC_AND, ct);
+		var row = rows.Tables[0].AsEnumerable().FirstOrDefault();
+		return row is null ? (false, 0) : (true, row.GetIntegerField(CollectionQuery.IdFieldName));
+	}
+
+	private async Task UpdateRecordWithClientAppIdsAsync(long key, ItemAndAppIds<ICollectionDatatypeItem> itemAndAppIds, CancellationToken ct)
+	{
+		foreach (var clientAppId in itemAndAppIds.ClientAppIds)
+		{
+			await _requestingAppIds.CreateRecordAsync([
+				await CreateParameterAsync(RequestingAppsQuery.ClientAppIdFieldName, clientAppId, ct),
+				await CreateParameterAsync(RequestingAppsQuery.CollectionIdFieldName, key, DbType.Int64, ct)
+			], ct);
 		}
 	}
 
@@ -336,7 +297,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 			using var cts = LinkToken(cancellationToken);
 			var ct = cts.Token;
 			await _notificationSupport.WaitForStartAsync(ct);
-			smiAction = await LookupSmiActionAsync(modelName, Version.Parse(biosVersion), ct);
+			smiAction = await GetSmiActionAsync(modelName, Version.Parse(biosVersion), ct);
 			return smiAction;
 		}
 		catch (Exception ex)
@@ -367,7 +328,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 		}
 		args.Add((await CreateParameterAsync(CollectionQuery.OnFieldName, from, ct), ">="));
 		args.Add((await CreateParameterAsync(CollectionQuery.OnFieldName, to, ct), "<"));
-		using var rows = await _requestingApps.ReadRecordAsync(args, null, ct);
+		using var rows = await _requestingAppIds.ReadRecordAsync(args, null, ct);
 		await foreach (DataRow row in rows.Tables[0].AsEnumerable().ToAsyncEnumerable().WithCancellation(cancellationToken))
 		{
 			var key = row.GetIntegerField(RequestingAppsQuery.CollectionIdFieldName);
@@ -375,7 +336,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 			{
 				(await CreateParameterAsync(CollectionQuery.IdFieldName, key, ct), SqlOperator.COMPARISON_EQUAL_TO)
 			};
-			using var collectionRows = await _collection.ReadRecordAsync(args, null, ct);
+			using var collectionRows = await _instrumentationResults.ReadRecordAsync(args, null, ct);
 			
 			var serializerV1 = new CollectionDatatypeSerializer.CollectionDatatypeV1Serializer();
 			var serializerV2 = new CollectionDatatypeSerializer.CollectionDatatypeV2Serializer();

@@ -19,6 +19,7 @@ using Torritix.GalveVex.Sdk.Common.Utilities.BaseClasses;
 using Torritix.GalveVex.Sdk.Exceptions;
 using Torritix.GalveVex.Sdk.Exceptions.DataManager;
 using Newtonsoft.Json;
+using Instrumentation.DataManager;
 using IDataReader = Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager.IDataReader;
 
 namespace Torritix.GalveVex.DataManager;
@@ -318,7 +319,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 	/// Retrieves the embedded policy table of SMI actions. This table was built-in before the data manager persistence was fully compatible. <br/>
 	/// Files stored with the same names will not be compromised by this read. 
 	/// </summary>
-	private async Task<CollectionSmiPolicies> PopulateCollectionSmiPoliciesTableAsync(CancellationToken ct)
+	private async Task<CollectionSmiPolicies> GetEffectiveSmiPolicyAsync(CancellationToken ct)
 	{
 		async Task<CollectionSmiPolicies?> GetBuiltinPolicyListAsync()
 		{

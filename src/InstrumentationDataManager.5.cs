@@ -45,7 +45,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager,
         var expireDbParameter = await CreateParameterAsync("Expires", DateTimeOffset.UtcNow, token);
         using IDataReader? rows = await _scheduleRequests!.ReadRecordStreamAsync(
             [new(expireDbParameter, ">")],
-            expireFilterName: null,
+            onCompare: null,
             token);
         if (rows is null || !rows.HasRows)
             yield break;
@@ -63,9 +63,9 @@ public sealed partial class InstrumentationDataManager : BaseDataManager,
                 TimeSpan interval;
                 TimeSpan duration;
                 if (!TimeSpan.TryParse(rows.GetFieldValue<string>("Interval"), out interval))
-                    throw Failure("Interval");
+                    throw ColumnParseException("Interval");
                 if (!TimeSpan.TryParse(rows.GetFieldValue<string>("Duration"), out duration))
-                    throw Failure("Duration");
+                    throw ColumnParseException("Duration");
                 requestData = CollectionRequestData.Create(clientAppId, datatypeId, itemId, requestId, received, interval, duration, CollectionReason.StartIn);
                 _log.Trace("LoadCollectionRequestsAsync: Request details: " + JsonConvert.SerializeObject(requestData, Formatting.Indented));
                 token.ThrowIfCancellationRequested();
@@ -93,5 +93,15 @@ public sealed partial class InstrumentationDataManager : BaseDataManager,
             PluginVersion = Version.Parse(reader.GetFieldValue<string>("PluginVersion"))
         };
         return (id , collectionDatatypeItem);
+    }
+
+    /// <summary>
+    /// The stored UTC timestamp shown again at the offset it was collected with.
+    /// </summary>
+    private async Task<DateTimeOffset> GetTimestampWithOffsetAsync(string source, string timestamp, string timeZoneOffset, CancellationToken ct)
+    {
+        if (!TimeSpan.TryParse(timeZoneOffset, out var offset))
+            throw FieldParseException($"TimeZoneOffset {source}");
+        return (await _dataStore.ParseDateTimeDbFormatAsync(timestamp, ct)).ToOffset(offset);
     }
 }

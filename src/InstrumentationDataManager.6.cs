@@ -106,9 +106,9 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
             {
                 ItemId = parsedItemId,
                 DatatypeId = parsedDatatypeId,
-                AppId = parsedClientAppId,
+                ClientAppId = parsedClientAppId,
                 RequestId = requestId,
-                Timestamp = timestamp,
+                Received = timestamp,
             };
         }
     }

@@ -70,10 +70,10 @@ public sealed partial class InstrumentationDataManager
                         await _dataStore.ParseDateTimeDbFormatAsync(reader.GetFieldValue<string>("Received"), token),
                         TimeSpan.TryParse(reader.GetFieldValue<string>("Interval"), out var interval)
                             ? interval
-                            : throw InvalidIntervalFormat("Interval"),
+                            : throw FieldParseException("Interval"),
                         TimeSpan.TryParse(reader.GetFieldValue<string>("Duration"), out var duration)
                             ? duration
-                            : throw InvalidIntervalFormat("Duration"),
+                            : throw FieldParseException("Duration"),
                         CollectionReason.FromRequest);
             }
         }

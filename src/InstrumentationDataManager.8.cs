@@ -123,8 +123,11 @@ namespace Torritix.GalveVex.DataManager
             // the token can stop it between rows.
             while (await r.ReadAsync(ct))
             {
-                yield return await CreateCollectionDatatypeItemAsync(r, ct);
+                yield return await GetReaderResultsAsync(r, ct);
             }
         }
+
+        private Task<DateTimeOffset> GetTimestampWithOffsetAsync(DataRow row, CancellationToken ct) =>
+            GetTimestampWithOffsetAsync($"(row {row.Field<long>("Id")})", row.Field<string>("Timestamp")!, row.Field<string>("TimeZoneOffset")!, ct);
     }
 }

@@ -54,7 +54,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
             // Built from the linked token, then appended together with its parameter to each
             // statement run for this item.
             var (cancelParameter, cancelClause) = cancellationToken.CreateDbCancellationInfo();
-            var itemIdParameter = DatabaseConnection.CreateParameter(nameof(ItemId), item.ItemId.Value);
+            var itemIdParameter = DatabaseConnection.CreateParameter(nameof(ItemId), item.Item.ItemId.Value);
 
             // The inserts below run only when this query returns a data set; its rows are never
             // read.
@@ -62,7 +62,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 
             if (instrumentationDataSet is not null)
             {
-                foreach (var appId in item.AppIds)
+                foreach (var appId in item.ClientAppIds)
                 {
                     var appIdParameter = DatabaseConnection.CreateParameter("AppId", appId.Value);
 
@@ -75,7 +75,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
                     // exception reaches the caller.
                     if (res < 0)
                     {
-                        _log.Error($"Failure occured while registering App ID {appId} for Item ID {item.ItemId}")
+                        _log.Error($"Failure occured while registering App ID {appId} for Item ID {item.Item.ItemId}")
                             .With("GalveVexClientAppId", new { ClientAppId = appId }, isSerializable: true)
                             .With("ClientAppId", appId);
                     }
@@ -96,13 +96,13 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
             // Both bounds are inclusive: with from at 09:00 and to at 10:00, an item collected at
             // exactly 10:00 is yielded, but one collected at 10:01 is not. Items that are not
             // collection items are dropped.
-            if (setDatatypeItem.Item is ICollectionDatatypeItem collectionDatatypeItem && collectionDatatypeItem.CollectionTime >= from && collectionDatatypeItem.CollectionTime <= to)
+            if (setDatatypeItem.Item is ICollectionDatatypeItem collectionDatatypeItem && collectionDatatypeItem.Timestamp >= from && collectionDatatypeItem.Timestamp <= to)
             {
                 yield return (setDatatypeItem.HeadItemId, collectionDatatypeItem);
             }
         }
 
-        Log.Debug($"({ApplicationCancellationToken.IsCancellationRequested}) ({cancellationToken.IsCancellationRequested} : {ApplicationCancellationToken.IsCancellationRequested})");
+        _log.Debug($"({ApplicationCancellationToken.IsCancellationRequested}) ({cancellationToken.IsCancellationRequested} : {ApplicationCancellationToken.IsCancellationRequested})");
         // If the linked token is canceled while the application token is not, the caller's token
         // fired. That case is reported as a client disconnect instead of the stream ending
         // normally.

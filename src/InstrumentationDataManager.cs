@@ -240,6 +240,7 @@ public sealed partial class InstrumentationDataManager
 
         _ = Task.Run(async () =>
         {
+            OnBaseInitialized(await BaseInitialization);
         });
     }
     #region IFrameworkPlugin methods
@@ -310,41 +311,6 @@ public sealed partial class InstrumentationDataManager
     }
 
     #region IDataManager methods
-
-    /// <summary>
-    /// Start an asynchronous enumeration of collection requests.
-    /// </summary>
-    /// <remarks>
-    /// The cancellation token's operation will be canceled when the agent terminates.
-    /// Implementing classes may link this token to one of their own if desired.
-    /// </remarks>
-    public async IAsyncEnumerable<CollectionRequestData> LoadCollectionRequestsAsync([EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        var cts = LinkToken(cancellationToken);
-        var ct = cts.Token;
-        try
-        {
-            _log.Trace($"{nameof(LoadCollectionRequestsAsync)}: loading collection requests ...");
-            var results = await _scheduleRequests.ReadRecordAsync(cancellationToken: ct);
-            try
-            {
-                _log.Trace($"{nameof(LoadCollectionRequestsAsync)}: formatting collection requests from {results.Tables[0].Rows.Count} results");
-                foreach (var data in LoadCollectionRequestsAsync(results.Tables[0]))
-                {
-                    yield return data;
-                }
-            }
-            finally
-            {
-                results.Dispose();
-                await _scheduleRequests.FlushAsync(ct);
-            }
-        }
-        finally
-        {
-            cts?.Dispose();
-        }
-    }
 
     /// <summary>
     /// Restore the last known state of the specified datatype.
