@@ -61,6 +61,21 @@ internal sealed class TestHost : IAsyncDisposable
         return rows;
     }
 
+    public static CollectionRequestData Request(ClientAppId client, DatatypeId datatype, ItemId item, DateTimeOffset received, TimeSpan duration) =>
+        CollectionRequestData.Create(client, datatype, item, CollectionRequestId.New(), received, TimeSpan.FromMinutes(5), duration, CollectionReason.FromRequest);
+
+    public static ItemAndAppIds<ICollectionDatatypeItem> Item(string item, DateTimeOffset timestamp, TimeSpan? interval, params ClientAppId[] clients) =>
+        new(new CollectionDatatypeItem
+        {
+            ItemId = new ItemId(item),
+            Timestamp = timestamp,
+            SerializedBlob = System.Text.Encoding.UTF8.GetBytes(item),
+            Interval = interval,
+            CollectionId = CollectionId.New(),
+            PluginId = Guid.NewGuid(),
+            PluginVersion = new Version(1, 2)
+        }, clients);
+
     public async ValueTask DisposeAsync()
     {
         Framework.OnStopPlugin();
