@@ -41,7 +41,7 @@ var items = new[] { "cpu0", "cpu1" }.Select(item => new ItemAndAppIds<ICollectio
 {
     ItemId = new ItemId(item),
     Timestamp = now,
-    SerializedBlob = System.Text.Encoding.UTF8.GetBytes($"{{\"load\":{item.Length}}}"),
+    SerializedBlob = System.Text.Encoding.UTF8.GetBytes($"{{\"core\":\"{item}\"}}"),
     Interval = request.Interval,
     CollectionId = CollectionId.New(),
     PluginId = Guid.NewGuid(),
