@@ -70,8 +70,7 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             _isNew = !File.Exists(FilePath);
-            await using var connection = await ConnectAsync(cancellationToken);
-            await RunAsync(connection, "PRAGMA journal_mode=WAL", [], cancellationToken);
+            await RunAsync("PRAGMA journal_mode=WAL", [], cancellationToken);
         }
 
         public Task<bool> IsNewDataStoreAsync(CancellationToken cancellationToken) => Task.FromResult(_isNew);
@@ -97,11 +96,8 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
         public async Task<DataSet?> ExecuteSqlQueryAsync(string sql, params IDbDataParameter?[] parameters) =>
             await QueryAsync(sql, Named(parameters), CancellationToken.None);
 
-        public async Task<int> RunSqlCommandAsync(string sql, params IDbDataParameter?[] parameters)
-        {
-            await using var connection = await ConnectAsync(CancellationToken.None);
-            return await RunAsync(connection, sql, Named(parameters), CancellationToken.None);
-        }
+        public Task<int> RunSqlCommandAsync(string sql, params IDbDataParameter?[] parameters) =>
+            RunAsync(sql, Named(parameters), CancellationToken.None);
 
         private static IEnumerable<(string, object?)> Named(IDbDataParameter?[] parameters) =>
             parameters.OfType<IDbDataParameter>().Select(p => (p.ParameterName.StartsWith('@') ? p.ParameterName : "@" + p.ParameterName, p.Value));
@@ -138,8 +134,9 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
             return command;
         }
 
-        internal static async Task<int> RunAsync(SqliteConnection connection, string sql, IEnumerable<(string, object?)> values, CancellationToken cancellationToken)
+        internal async Task<int> RunAsync(string sql, IEnumerable<(string, object?)> values, CancellationToken cancellationToken)
         {
+            await using var connection = await ConnectAsync(cancellationToken);
             await using var command = Command(connection, sql, values);
             return await command.ExecuteNonQueryAsync(cancellationToken);
         }
@@ -192,18 +189,12 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
             return parts.Count == 0 ? string.Empty : " WHERE " + string.Join($" {onCompare ?? SqlOperator.LOGIC_AND} ", parts);
         }
 
-        private async Task<int> RunAsync(string sql, List<(string, object?)> values, CancellationToken cancellationToken)
-        {
-            await using var connection = await store.ConnectAsync(cancellationToken);
-            return await SqliteDataStore.RunAsync(connection, sql, values, cancellationToken);
-        }
-
         public Task<int> CreateRecordAsync(IEnumerable<IDbDataParameter> values, CancellationToken cancellationToken)
         {
             var list = values.ToList();
             var sql = $"INSERT {(_replace ? "OR REPLACE " : "")}INTO \"{name}\" ({string.Join(", ", list.Select(p => $"\"{p.ParameterName}\""))}) " +
                       $"VALUES ({string.Join(", ", list.Select((_, i) => $"@p{i}"))})";
-            return RunAsync(sql, list.Select((p, i) => ($"@p{i}", p.Value)).ToList(), cancellationToken);
+            return store.RunAsync(sql, list.Select((p, i) => ($"@p{i}", p.Value)).ToList(), cancellationToken);
         }
 
         public Task<DataSet> ReadRecordAsync(IEnumerable<(IDbDataParameter, string)>? parameters = null, string? onCompare = null, CancellationToken cancellationToken = default)
@@ -252,7 +243,7 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
         {
             var list = values.Append(key).Select((p, i) => ($"@p{i}", p.Value)).ToList();
             var set = string.Join(", ", values.Select((p, i) => $"\"{p.ParameterName}\" = @p{i}"));
-            return RunAsync($"UPDATE \"{name}\" SET {set} WHERE \"{key.ParameterName}\" = @p{list.Count - 1}", list, cancellationToken);
+            return store.RunAsync($"UPDATE \"{name}\" SET {set} WHERE \"{key.ParameterName}\" = @p{list.Count - 1}", list, cancellationToken);
         }
 
         public Task<int> DeleteRecordAsync(IDbDataParameter? key, string? keyOperator, IEnumerable<IDbDataParameter>? conditions, string? conditionOperator, string? logicOperator, CancellationToken cancellationToken)
@@ -265,13 +256,13 @@ namespace Torritix.GalveVex.Sdk.Common.PluginInterfaces.DataManager
         public Task<int> DeleteRecordAsync(IEnumerable<(IDbDataParameter, string)>? parameters, string? onCompare, CancellationToken cancellationToken)
         {
             var values = new List<(string, object?)>();
-            return RunAsync($"DELETE FROM \"{name}\"{Where(parameters, onCompare, values)}", values, cancellationToken);
+            return store.RunAsync($"DELETE FROM \"{name}\"{Where(parameters, onCompare, values)}", values, cancellationToken);
         }
 
         public async Task AddIndexAsync(IEnumerable<IDbDataParameter> columns, UniqueIndexBehavior behavior, CancellationToken cancellationToken)
         {
             var names = columns.Select(c => c.ParameterName).ToList();
-            await RunAsync($"CREATE UNIQUE INDEX IF NOT EXISTS \"IX_{name}_{string.Join("_", names)}\" ON \"{name}\" ({string.Join(", ", names.Select(n => $"\"{n}\""))})", [], cancellationToken);
+            await store.RunAsync($"CREATE UNIQUE INDEX IF NOT EXISTS \"IX_{name}_{string.Join("_", names)}\" ON \"{name}\" ({string.Join(", ", names.Select(n => $"\"{n}\""))})", [], cancellationToken);
             _replace = behavior == UniqueIndexBehavior.Replace;
         }
 
