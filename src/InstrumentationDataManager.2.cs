@@ -367,7 +367,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 
 	Task IPrivateDataStreamingSupport.UnsubscribeFromDatatypeAsync(DatatypeSubscriptionId subscriptionId, CancellationToken ct)
 	{
-		if (!_privateStreamingSubscriptions.TryGetValue(subscriptionId, out var subscription))
+		if (!_privateStreamingSubscriptions.Remove(subscriptionId, out var subscription))
 		{
 			throw new InvalidOperationException($"No subscription found for {subscriptionId}");
 		}

@@ -371,7 +371,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 
 		CollectionSmiPolicies[] both = await Task.WhenAll(getEmbeddedListTask, getFileListTask!);
 
-		return both[1] == null || string.CompareOrdinal(both[0].TimeStamp, both[1].TimeStamp) > 0? both[0] : both[1];
+		return both[1] == null || both[0] != null && string.CompareOrdinal(both[0].TimeStamp, both[1].TimeStamp) > 0? both[0] : both[1];
 	}
 
 	/// <summary>

@@ -75,7 +75,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager,
                 _log.Error("Failed to create CollectionRequestData.").Debug(ae);
             }
 
-            yield return requestData!;
+            if (requestData != null) yield return requestData;
         }
     }
 

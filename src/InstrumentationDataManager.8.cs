@@ -108,7 +108,7 @@ namespace Torritix.GalveVex.DataManager
 
             _log.Trace($"Retrieving collection results for {context}.");
 
-            var r = await GetReaderAsync(datatypeId, itemId, from, to, ct);
+            using var r = await GetReaderAsync(datatypeId, itemId, from, to, ct);
 
             // A null reader and an empty result are treated the same way: one debug message, then
             // an empty sequence.

@@ -98,6 +98,10 @@ public class ItemTests
         Assert.Equal([T0, to], itemA.Select(i => i.Timestamp).Order());
         Assert.Equal(3, withIds.Select(x => x.Item1).Distinct().Count());
         Assert.Equal([T0, to], periodic.Select(i => i.Timestamp).Order());
+
+        var open = host.OpenStoreFiles();
+        for (var i = 0; i < 3; i++) await host.DataManager.RetrieveSavedCollectionDataAsync(datatype, ItemId.All, T0, to, None).FirstAsync();
+        Assert.Equal(open, host.OpenStoreFiles());
     }
 
     [Fact]

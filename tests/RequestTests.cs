@@ -42,6 +42,9 @@ public class RequestTests
             Assert.Equal(expected.Received, actual.Received);
         }
         Assert.True(loaded.Single(r => r.RequestId == all.RequestId).ItemId.IsAll);
+
+        await host.QueryAsync("UPDATE ScheduleRequests SET Interval = 'x' WHERE RequestId = @id", ("@id", one.RequestId.ToString()));
+        Assert.Equal([all.RequestId], (await host.DataManager.LoadCollectionRequestsAsync(None).ToListAsync()).Select(r => r?.RequestId));
     }
 
     [Fact]

@@ -61,6 +61,13 @@ internal sealed class TestHost : IAsyncDisposable
         return rows;
     }
 
+    /// <summary>Counts this process's open handles on the store's files.</summary>
+    public int OpenStoreFiles() => Directory.GetFiles("/proc/self/fd").Count(fd =>
+    {
+        try { return File.ResolveLinkTarget(fd, false)?.FullName.StartsWith(Folder) == true; }
+        catch (IOException) { return false; }
+    });
+
     public static CollectionRequestData Request(ClientAppId client, DatatypeId datatype, ItemId item, DateTimeOffset received, TimeSpan duration) =>
         CollectionRequestData.Create(client, datatype, item, CollectionRequestId.New(), received, TimeSpan.FromMinutes(5), duration, CollectionReason.FromRequest);
 
