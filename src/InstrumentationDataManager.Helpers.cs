@@ -135,7 +135,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 	/// </summary>
 	private async Task InitializeDataCleanupAsync()
 	{
-		InitializationStateNotification += OnRetiredBaseInitialized2;
+		InitializationStateNotification += OnInitializationStateNotification;
 		
 		InitializationState state = await GetCurrentInitializationStateAsync();
 
@@ -232,7 +232,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 
 			try
 			{
-				SmiAction? partialResult = GetSmiActionAsync(
+				SmiAction? partialResult = GetSmiAction(
 					biosVersion,
 					Enum.Parse<SmiAction>(row.Field<string>(smiActionColumn)!),
 					row.Field<string>(biosVersionColumn)!.Trim());
@@ -289,7 +289,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 	/// <param name="rowSmiAction">The penalty level specified by this table row</param>
 	/// <param name="rowBiosVersionAsString">The raw string that represents the version in the table</param>
 	/// <returns>A valid SmiAction if its version string was evaluated to true. Null should it had been a version string that is not a hit on the specified BIOS version.</returns>
-	internal static SmiAction? GetSmiActionAsync(Version biosVersion, SmiAction rowSmiAction, string rowBiosVersionAsString)
+	internal static SmiAction? GetSmiAction(Version biosVersion, SmiAction rowSmiAction, string rowBiosVersionAsString)
 	{
 		bool ReadyForOperation = true;
 		if (rowBiosVersionAsString == "*")
@@ -298,15 +298,15 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 		}
 
 		//<v# : BIOSv# is less than #
-		bool LessThan = rowBiosVersionAsString.StartsWith("<");
-		if (ReadyForOperation && LessThan)
+		bool lessThan = rowBiosVersionAsString.StartsWith("<");
+		if (ReadyForOperation && lessThan)
 		{
 			rowBiosVersionAsString = rowBiosVersionAsString.Substring(1);
 		}
 
 		Version v = Version.Parse(rowBiosVersionAsString);
 
-		if (LessThan)
+		if (lessThan)
 		{
 			// Don't ignore if we just reached to the version thing in the table 
 			return biosVersion < v ? rowSmiAction : null;
@@ -325,7 +325,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 		{
 			try
 			{
-				return JsonConvert.DeserializeObject<CollectionSmiPolicies>(await InstrumentationDataManager.GetPolicyTypesJson(InstrumentationDataManager.GetThrottlePulicyJsonStream(), ct));
+				return JsonConvert.DeserializeObject<CollectionSmiPolicies>(await GetPolicyTypesJson(GetThrottlePolicyJsonStream(), ct));
 			}
 			catch (Exception ex)
 			{
@@ -377,7 +377,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 	/// <summary>
 	/// Gets the json file. We have this design so it is testable.
 	/// </summary>
-	internal static Stream GetThrottlePulicyJsonStream()
+	internal static Stream GetThrottlePolicyJsonStream()
 	{
 		const string resourceName = "throttle_list.json";
 		Assembly assembly = Assembly.GetExecutingAssembly();
@@ -399,7 +399,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 		return await reader.ReadToEndAsync(ct);
 	}
 
-	private void OnRetiredBaseInitialized2(object? s, InitializationStateEventArgs e)
+	private void OnInitializationStateNotification(object? s, InitializationStateEventArgs e)
 	{
 		OnBaseInitialized(e.CurrentState);
 	}
