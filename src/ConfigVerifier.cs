@@ -43,7 +43,7 @@ internal class ConfigVerifier : IConfigVerifier
                 cert
             };
 
-            // Verifer
+            // Verifier
             var verifier = new JsonSigningVerifier(VerifierOption.CheckCertRevocationOnline | VerifierOption.IgnoreEmbeddedSignature, certificates);
 
             using var fileLock = new FileLock(configFile) as IFileLock;

@@ -291,7 +291,6 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 	/// <returns>A valid SmiAction if its version string was evaluated to true. Null should it had been a version string that is not a hit on the specified BIOS version.</returns>
 	internal static SmiAction? GetSmiAction(Version biosVersion, SmiAction rowSmiAction, string rowBiosVersionAsString)
 	{
-		bool ReadyForOperation = true;
 		if (rowBiosVersionAsString == "*")
 		{
 			return rowSmiAction;
@@ -299,7 +298,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 
 		//<v# : BIOSv# is less than #
 		bool lessThan = rowBiosVersionAsString.StartsWith("<");
-		if (ReadyForOperation && lessThan)
+		if (lessThan)
 		{
 			rowBiosVersionAsString = rowBiosVersionAsString.Substring(1);
 		}
@@ -363,7 +362,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 			
 			_log.Info("New data storage was created and there's no current config file. Intending to restore a past one.");
 
-			return config.TryRestoreLast() ? fileGrabResult = ObtainFile(config) : null;
+			return config.TryRestoreLast() ? ObtainFile(config) : null;
 		}
 
 		Task<CollectionSmiPolicies?> getEmbeddedListTask = GetBuiltinPolicyListAsync();

@@ -272,12 +272,14 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IDataM
 
                 foreach (var biosVersion in smiAction.BiosVersions)
                 {
-                    var param1 = await CreateParameterAsync("TimeStamp", collectionSmiPolicies.TimeStamp, ct);
-                    var param2 = await CreateParameterAsync("Version", collectionSmiPolicies.Version, ct);
-                    var param3 = await CreateParameterAsync("Model", platform.Model, ct);
-                    var param4 = await CreateParameterAsync("SmiAction", smiAction.Action.ToString(), ct);
-                    var param5 = await CreateParameterAsync("BiosVersion", biosVersion, ct);
-                    IDbDataParameter[] parameters = [param1, param2, param3, param4, param5];
+                    IDbDataParameter[] parameters =
+                    [
+                        await CreateParameterAsync("TimeStamp", collectionSmiPolicies.TimeStamp, ct),
+                        await CreateParameterAsync("Version", collectionSmiPolicies.Version, ct),
+                        await CreateParameterAsync("Model", platform.Model, ct),
+                        await CreateParameterAsync("SmiAction", smiAction.Action.ToString(), ct),
+                        await CreateParameterAsync("BiosVersion", biosVersion, ct)
+                    ];
                     var success = await _collectionSmiPolicies.CreateRecordAsync(parameters, ct) == 1;
                     _log.Debug($"{(success ? "Success" : "Failure")} saving SMI policy for {platform.Model}, BIOS {biosVersion}: {smiAction.Action}");
                 }

@@ -50,7 +50,7 @@ internal class TestConfigVerifier : IConfigVerifier
                 cert
             };
 
-            // Verifer
+            // Verifier
             var verifier = new JsonSigningVerifier(VerifierOption.CheckCertRevocationOnline | VerifierOption.IgnoreEmbeddedSignature, certificates);
 
             // The lock wraps the config path and is disposed when the try block ends, after the
