@@ -155,13 +155,13 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 	{
 		foreach (var itemAndAppIds in items)
 		{
-			var fr = await GetRecordKeyAsync(itemAndAppIds.Item, cancellationToken);
-			if (!fr.found)
+			var recordKey = await GetRecordKeyAsync(itemAndAppIds.Item, cancellationToken);
+			if (!recordKey.found)
 			{
 				_log.Error($"Could not update a record with client app id - Record 'not found' from {itemAndAppIds.Item.Id} and {itemAndAppIds.Item.On}");
 				continue;
 			}
-			await UpdateRecordWithClientAppIdsAsync(fr.key, itemAndAppIds, cancellationToken);
+			await UpdateRecordWithClientAppIdsAsync(recordKey.key, itemAndAppIds, cancellationToken);
 		}
 	}
 
@@ -291,7 +291,7 @@ public sealed partial class InstrumentationDataManager : BaseDataManager, IPriva
 	/// <inheritdoc />
 	public async ValueTask<SmiAction> GetSmiActionAsync(string modelName, string biosVersion, CancellationToken cancellationToken)
 	{
-		SmiAction smiAction = 0;
+		SmiAction smiAction = SmiAction.None;
 		try
 		{
 			using var cts = LinkToken(cancellationToken);

@@ -335,13 +335,13 @@ public sealed partial class InstrumentationDataManager
             (IDbDataParameter field, string op)[] dtid = { (parameter, "=") };
             using var results = await _datatypes.ReadRecordAsync(dtid, cancellationToken: ct);
 
-            var row = results.Tables[0];
-            if (row?.Rows == null || row.Rows.Count == 0 || row.Rows[0] == null)
+            var table = results.Tables[0];
+            if (table?.Rows == null || table.Rows.Count == 0 || table.Rows[0] == null)
             {
                 return DatatypeState.Off;
             }
 
-            var state = (DatatypeState)row.Rows[0].GetIntegerField("State");
+            var state = (DatatypeState)table.Rows[0].GetIntegerField("State");
             _log.Trace($"Datatype: {datatypeId}: State: {state}");
             return state;
         }
